@@ -1,0 +1,126 @@
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Telreria;
+
+public class CryptoEngineChaCha20Poly1305
+{
+    public static readonly int Iterations = 1000;
+    public static readonly HashAlgorithmName HashName = HashAlgorithmName.SHA256;
+    public static readonly int KeySize = 32;
+    public static readonly int SaltSize = 8;
+    public static readonly int NonceSize = 12;
+    public static readonly int TagSize = 16;
+    public static readonly byte[] Header = Encoding.UTF8.GetBytes("RUFCha");
+    public static readonly int HeaderSaltSize = Header.Length + SaltSize;
+
+    public static bool KeyCheck(string passphrase, out string message)
+    {
+        {
+            message = "";
+            try
+            {
+                return CryptoEngine.TestInputLong == Decrypt(Encrypt(CryptoEngine.TestInputLong, passphrase), passphrase);
+            }
+            catch (Exception ex)
+            {
+                message = ex.Message;
+            }
+
+            return false;
+        }
+    }
+
+    public static byte[] PassphraseToKey(string passphrase, byte[] salt)
+    {
+        var rfc = new Rfc2898DeriveBytes(passphrase, salt, Iterations, HashName);
+        return rfc.GetBytes(KeySize);
+    }
+
+    // https://stackoverflow.com/questions/54885681/why-my-encryption-code-works-only-on-console-app
+    public static byte[] MakeSalt()
+    {
+        return GetRandomBytes(SaltSize);
+    }
+
+    public static byte[] MakeNonce()
+    {
+        return GetRandomBytes(NonceSize);
+    }
+
+    public static byte[] GetRandomBytes(int size)
+    {
+        using var rng = RandomNumberGenerator.Create();
+        var randomNumber = new byte[size];
+        rng.GetBytes(randomNumber);
+        return randomNumber;
+    }
+
+
+    public static string Decrypt(string input, string passphrase, bool deb=false)
+    {
+        var data = Convert.FromBase64String(input);
+        if (data.Take(Header.Length).SequenceEqual(Header))
+        {
+            return Encoding.UTF8.GetString(DecryptBytes(data[HeaderSaltSize..],
+                       PassphraseToKey(passphrase, data[Header.Length..HeaderSaltSize])));
+        }
+
+        throw new ArgumentException("Input to ChaCha20Poly1305 Decrypt lacks correct header.");
+    }
+
+    public static byte[] EncryptBytes(byte[] plaintext, byte[] key)
+    {
+        using var cypher = new ChaCha20Poly1305(key);
+        var nonce = MakeNonce();
+        var tag = new byte[TagSize];
+        var ciphertext = new byte[plaintext.Length];
+
+        cypher.Encrypt(nonce, plaintext, ciphertext, tag);
+
+        var a = nonce;
+        var b = tag;
+        var c = ciphertext;
+        var offset = 0;
+        var all = new byte[a.Length + b.Length + c.Length];
+        ((ReadOnlySpan<byte>)a).CopyTo(all.AsSpan(offset, a.Length));
+        offset += a.Length;
+        ((ReadOnlySpan<byte>)b).CopyTo(all.AsSpan(offset, b.Length));
+        offset += b.Length;
+        ((ReadOnlySpan<byte>)c).CopyTo(all.AsSpan(offset, c.Length));
+        offset += c.Length;
+        return all;
+    }
+
+    public static byte[] DecryptBytes(byte[] input, byte[] key)
+    {
+        using var cypher = new ChaCha20Poly1305(key);
+        var al = input[..NonceSize];
+        var bl = input[NonceSize..(NonceSize + TagSize)];
+        var cl = input[(NonceSize + TagSize)..];
+
+        var plaintext = new byte[cl.Length];
+
+        cypher.Decrypt(al, cl, bl, plaintext);
+
+        return plaintext;
+    }
+
+    public static string Encrypt(string input, string passphrase)
+    {
+        var salt = MakeSalt();
+        var fixedHead = Header;
+        var fixedSalt = salt;
+        var encrypted = EncryptBytes(Encoding.UTF8.GetBytes(input),
+            PassphraseToKey(passphrase, salt));
+        var offset = 0;
+        var all = new byte[fixedHead.Length + fixedSalt.Length + encrypted.Length];
+        ((ReadOnlySpan<byte>)fixedHead).CopyTo(all.AsSpan(offset, fixedHead.Length));
+        offset += fixedHead.Length;
+        ((ReadOnlySpan<byte>)fixedSalt).CopyTo(all.AsSpan(offset, fixedSalt.Length));
+        offset += fixedSalt.Length;
+        ((ReadOnlySpan<byte>)encrypted).CopyTo(all.AsSpan(offset, encrypted.Length));
+        offset += encrypted.Length;
+        return Convert.ToBase64String(all, Base64FormattingOptions.None);
+    }
+}
