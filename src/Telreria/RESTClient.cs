@@ -100,6 +100,7 @@ namespace Telreria
 
         public RESTClient(string base_address, double sec_timeout = 10, bool use_connection_skip = false)
         {
+            this.use_connection_skip = use_connection_skip;
             Setup(base_address,sec_timeout);
         }
         public RESTClient(bool use_connection_skip = false): this("",10,use_connection_skip)

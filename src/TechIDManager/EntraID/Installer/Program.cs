@@ -22,8 +22,7 @@ namespace TechIDManager.EntraID.Installer
     {
 
         /// <summary>
-        /// Folder holding the saved ClientGuid. It is never created here, so writing the ClientGuid
-        /// file fails if the folder does not exist yet.
+        /// Folder holding the saved ClientGuid. Main creates it before saving the ClientGuid.
         /// </summary>
         public static string RSPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\MeldaBex\\TechIDManager.EntraID";
 
@@ -51,11 +50,11 @@ namespace TechIDManager.EntraID.Installer
                 // call.
                 if (args.Length == 1 && (args[0].ToLower() == "version"))
                 {
-                    Console.WriteLine(Version);
+                    Console.WriteLine(Consts.Version);
                     Environment.Exit(0);
                 }
 
-                Console.WriteLine("Running TechIDManager.EntraID.installer version " + Version);
+                Console.WriteLine("Running TechIDManager.EntraID.installer version " + Consts.Version);
 
                 // Silences REST client logging so its output does not mix with the interactive
                 // prompts.
@@ -84,6 +83,7 @@ namespace TechIDManager.EntraID.Installer
                 // unparseable value from this path.
                 if (!Guid.TryParse(new_ClientGuid, out Guid tempguid)) { Console.WriteLine("Invalid ClientGuid"); return; }
                 ClientGuid = new_ClientGuid;
+                System.IO.Directory.CreateDirectory(RSPath);
                 File.WriteAllText(clientguidfile, ClientGuid);
 
 
