@@ -62,6 +62,10 @@ namespace TechIDManager.EntraID.Installer
                 {
                 };
 
+                // TECHIDMANAGER_CENTRALHOST, _GRAPH and _ARM point the installer at other hosts
+                // (the stand-ins of stubs/); unset, the real addresses stay.
+                CentralHostAddress = Environment.GetEnvironmentVariable("TECHIDMANAGER_CENTRALHOST") ?? CentralHostAddress;
+
                 string clientguidfile = Path.Combine(RSPath, "ClientGuid.txt");
                 if (File.Exists(clientguidfile))
                 {
@@ -115,6 +119,8 @@ namespace TechIDManager.EntraID.Installer
                     await RunAzCmd("cloud set --name AzureCloud");
                     Console.WriteLine("Using Commercial Azure");
                 }
+                AzureURLBase = Environment.GetEnvironmentVariable("TECHIDMANAGER_GRAPH") ?? AzureURLBase;
+                AzureARMURLBase = Environment.GetEnvironmentVariable("TECHIDMANAGER_ARM") ?? AzureARMURLBase;
 
 
 
