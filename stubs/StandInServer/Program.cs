@@ -24,7 +24,7 @@ app.Use((ctx, next) =>
         && !(auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && state.Tokens.Contains(auth[7..])))
     {
         ctx.Response.StatusCode = 401;
-        return Task.CompletedTask;
+        return ctx.Response.WriteAsJsonAsync(new { error = new { code = "InvalidAuthenticationToken", message = "Access token is not valid." } });
     }
     return next(ctx);
 });
