@@ -3,7 +3,7 @@
 // (/arm/...) and the sign-in side of the Azure CLI (/az, which stubs/az forwards its arguments to).
 // It keeps its state in memory, starting from the seed file given with --seed, and shows the whole
 // state at GET /state. Graph and ARM refuse a bearer token that /az did not issue.
-//   dotnet run --project stubs/StandInServer -- --seed stubs/seed.json --urls http://127.0.0.1:5080
+//   dotnet run --project stubs/StandInServer -- --seed "$PWD/stubs/seed.json" --urls http://127.0.0.1:5080
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
