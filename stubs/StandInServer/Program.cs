@@ -41,7 +41,7 @@ app.MapGet("/management/domain/azureprimary/publickey", (string? ClientGuid) =>
 });
 app.MapPost("/management/domain/new", async (HttpRequest req) =>
 {
-    var (client, guid, form) = await ReadDomainCall(req);
+    var (client, guid, _) = await ReadDomainCall(req);
     lock (state)
     {
         if (client == null) return Results.Json(new { Success = false, Message = "Unknown ClientGuid" });

@@ -26,10 +26,7 @@ public sealed class StandIn : IDisposable
 
     public StandIn(object seed)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
+        Url = $"http://127.0.0.1:{FreePort()}";
         string seedFile = Path.GetTempFileName();
         File.WriteAllText(seedFile, JsonSerializer.Serialize(seed, JsonSerializerOptions.Web));
         var psi = new ProcessStartInfo("dotnet", [Built("stubs/StandInServer", "StandInServer"), "--seed", seedFile, "--urls", Url]);
@@ -94,6 +91,15 @@ public sealed class StandIn : IDisposable
     {
         process.Kill(true);
         process.WaitForExit();
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public static string NewHome() => Directory.CreateTempSubdirectory().FullName;

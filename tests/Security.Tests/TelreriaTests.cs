@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web;
@@ -144,10 +143,7 @@ public class TelreriaTests
 
         public Echo()
         {
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
-            port.Stop();
+            Url = $"http://127.0.0.1:{StandIn.FreePort()}/";
             listener.Prefixes.Add(Url);
             listener.Start();
             Task.Run(async () =>
