@@ -43,6 +43,7 @@ namespace Telreria
         {
             switch (value.ToLower())
             {
+                case ("verbose"): return LogLevels.Verbose;
                 case ("trace"): return LogLevels.Trace;
                 case ("debug"): return LogLevels.Debug;
                 case ("info"):  return LogLevels.Info;

@@ -103,7 +103,7 @@ public class CSV
         {
             var startStatus = escaped.StartsWith('\"');
             var endStatus = escaped.EndsWith('\"');
-            if (startStatus != endStatus)
+            if (startStatus != endStatus || escaped.Length == 1)
             {
                 return $"~Error Deserializing malformed CSV data '{escaped}'~";
             }
@@ -120,6 +120,21 @@ public class CSV
         }
 
         return escaped;
+    }
+
+    // True when the line stops inside a quoted field: a quote opens a field at its start, and
+    // inside one a doubled quote is an escaped quote.
+    private static bool EndsInsideQuotes(string line)
+    {
+        var inside = false;
+        for (var i = 0; i < line.Length; i++)
+        {
+            if (line[i] != '\"') continue;
+            if (inside && i + 1 < line.Length && line[i + 1] == '\"') i++;
+            else if (inside || i == 0 || line[i - 1] == ',') inside = !inside;
+        }
+
+        return inside;
     }
 
     private static List<string> CSVLineToValues(string line, List<string> headers)
@@ -156,8 +171,16 @@ public class CSV
     public static IEnumerable<T> Deserialize<T>(string data, out List<string> bad)
     {
         var ret = new List<T>();
-        var lines = data.ReplaceLineEndings().Split(Environment.NewLine).Where(line =>
-            !string.IsNullOrWhiteSpace(line)).ToList();
+        // A quoted field may hold line breaks, so a line that ends inside quotes goes on in the next.
+        var lines = new List<string>();
+        foreach (var part in data.ReplaceLineEndings().Split(Environment.NewLine))
+        {
+            if (lines.Count > 0 && EndsInsideQuotes(lines[^1]))
+                lines[^1] += Environment.NewLine + part;
+            else
+                lines.Add(part);
+        }
+        lines = lines.Where(line => !string.IsNullOrWhiteSpace(line)).ToList();
         bad = new List<string>();
 
         // Strictly: We need at least 2 lines, because
@@ -182,7 +205,12 @@ public class CSV
 
             for (var i = 0; i < expCount; i++)
             {
-                json[headers[i]] = values[i];
+                // Serialize wrote every value as text: numbers and booleans are read back as such.
+                var type = typeof(T).GetProperty(headers[i])?.PropertyType;
+                var code = type == null ? TypeCode.String : Type.GetTypeCode(Nullable.GetUnderlyingType(type) ?? type);
+                json[headers[i]] = code is TypeCode.Boolean or >= TypeCode.SByte and <= TypeCode.Decimal
+                    ? (values[i] == "" ? null : JsonNode.Parse(values[i].ToLowerInvariant()))
+                    : values[i];
             }
 
             ret.Add(json.Deserialize<T>());

@@ -112,7 +112,7 @@ public class CryptoEngineAES256
         var inputArray = Encoding.UTF8.GetBytes(input);
         using (var aes = Aes.Create())
         {
-            aes.Key = Encoding.UTF8.GetBytes(key);
+            aes.Key = Encoding.UTF8.GetBytes(key)[..key.Length];
             aes.GenerateIV();
             aes.Mode = CipherMode.CBC;
             aes.Padding = PaddingMode.PKCS7;
@@ -132,7 +132,7 @@ public class CryptoEngineAES256
         var inputArray = Convert.FromBase64String(input);
         using (var aes = Aes.Create())
         {
-            aes.Key = Encoding.UTF8.GetBytes(key);
+            aes.Key = Encoding.UTF8.GetBytes(key)[..key.Length];
             var ivLength = aes.BlockSize / 8;
             var iv = new byte[ivLength];
             var decrypt = new byte[inputArray.Length - ivLength];
@@ -167,7 +167,7 @@ public class CryptoEngineAES256
         }
 
         // Fall back to ye oldy AES.
-        return DecryptBytesToString(data, Encoding.UTF8.GetBytes(MakeKeyTheRightSize(passphrase)));
+        return DecryptBytesToString(data, Encoding.UTF8.GetBytes(MakeKeyTheRightSize(passphrase))[..KeySize]);
     }
 
     public static string EncryptNew(string input, string passphrase, bool deb = false)

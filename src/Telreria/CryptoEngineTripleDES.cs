@@ -41,7 +41,7 @@ namespace Telreria
             byte[] inputBuffer = Encoding.UTF8.GetBytes(input);
             using (TripleDES tripleDES = TripleDES.Create())
             {
-                tripleDES.Key = Encoding.UTF8.GetBytes(key);
+                tripleDES.Key = Encoding.UTF8.GetBytes(key)[..key.Length];
                 tripleDES.Mode = CipherMode.ECB;
                 tripleDES.Padding = PaddingMode.PKCS7;
 
@@ -56,7 +56,7 @@ namespace Telreria
             byte[] inputBuffer = Convert.FromBase64String(input);
             using (TripleDES tripleDES = TripleDES.Create())
             {
-                tripleDES.Key = Encoding.UTF8.GetBytes(key);
+                tripleDES.Key = Encoding.UTF8.GetBytes(key)[..key.Length];
                 tripleDES.Mode = CipherMode.ECB;
                 tripleDES.Padding = PaddingMode.PKCS7;
 

@@ -32,7 +32,8 @@ public class JSON
 
     public static void Serialize<T>(StreamWriter sw, T input)
     {
-        JsonSerializer.Serialize(sw.BaseStream, input, typeof(T), DefaultJSONOptions);
+        sw.Write(Serialize(input));
+        sw.Flush();
     }
 
     public static string SerializePretty<T>(T input)

@@ -45,9 +45,9 @@ namespace Telreria
 
         public static int GetIntValue(string name)
         {
-            // Returns -1 only when the key exists and the value name is absent. The stored value
-            // must be a DWord for the cast to succeed.
-            return (int)Microsoft.Win32.Registry.GetValue(RegistryLocation, name, (int)-1);
+            // Returns -1 when the key or the value name is absent. The stored value must be a
+            // DWord for the cast to succeed.
+            return (int)(Microsoft.Win32.Registry.GetValue(RegistryLocation, name, (int)-1) ?? -1);
         }
 
         public static void SetIntValue(string name, int value)
@@ -68,7 +68,7 @@ namespace Telreria
             List<string> names = new List<string>();
             // OpenSubKey on LocalMachine takes a path relative to the hive, so the hive prefix is
             // stripped first. A missing key gives an empty list rather than an error.
-            var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", "") + @"\" + category);
+            using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", "") + @"\" + category);
             if (key!=null)
             {
                 names.AddRange(key.GetValueNames());
@@ -81,7 +81,7 @@ namespace Telreria
         {
             List<Tuple<string, string>> list = new List<Tuple<string, string>>();
             // An empty category reads the base key itself, without appending a separator.
-            var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", "") + (category != "" ? @"\" + category : ""));
+            using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", "") + (category != "" ? @"\" + category : ""));
             
             if (key != null)
             {
@@ -100,7 +100,7 @@ namespace Telreria
         public static List<string> GetCategories(string category = "")
         {
             List<string> names = new List<string>();
-            var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", "") + (category != "" ? @"\" + category : ""));
+            using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", "") + (category != "" ? @"\" + category : ""));
             if (key != null)
             {
                 names.AddRange(key.GetSubKeyNames());
@@ -158,7 +158,8 @@ namespace Telreria
             {
                 // Any failure, including a missing key or value, is swallowed. This makes removal
                 // a no-op when there is nothing to delete.
-                Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", "") + @"\" + category, true).DeleteValue(name);
+                using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", "") + @"\" + category, true);
+                key.DeleteValue(name);
 
             }
             catch (Exception)
@@ -170,7 +171,8 @@ namespace Telreria
         {
             try
             {
-                Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", ""), true).DeleteValue(name);
+                using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", ""), true);
+                key.DeleteValue(name);
             }
             catch (Exception)
             {
@@ -183,7 +185,8 @@ namespace Telreria
             {
                 // Deletes the whole subtree under the current base. A missing subkey or missing
                 // access is ignored.
-                Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", ""), true).DeleteSubKeyTree(name);
+                using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", ""), true);
+                key.DeleteSubKeyTree(name);
             }
             catch (Exception)
             {

@@ -154,7 +154,7 @@ namespace Telreria
                 {
                     // The probe uses its own client with a 2-second timeout and no connection
                     // skipping. Its failures do not change this client's last exception.
-                    var rc = new RESTClient(this.BaseAddress?.ToString()??"", 2, false);
+                    using var rc = new RESTClient(this.BaseAddress?.ToString()??"", 2, false);
                     if (String.IsNullOrEmpty(rc.Get("/management/time")))
                     {
                         connected = false;
@@ -199,7 +199,8 @@ namespace Telreria
                         // The GUID is upper-cased for the query, but the cache key is the raw
                         // string. Different casings of the same GUID therefore get separate cache
                         // entries.
-                        ServiceIp = new RESTClient(Consts.CentralHostAddress){nvc= { { "ClientGuid",clientGuid.ToUpper() } }}.Get("/management/host/clientguid");
+                        using var client = new RESTClient(Consts.CentralHostAddress){nvc= { { "ClientGuid",clientGuid.ToUpper() } }};
+                        ServiceIp = client.Get("/management/host/clientguid");
                         if (ServiceIp!="")
                         {
                             // Add cannot collide: this point is reached only when the cache has no
@@ -215,7 +216,8 @@ namespace Telreria
                 {
                     try
                     {
-                        ServiceIp = new RESTClient("https://ch001.central-host.example/"){nvc= { { "ClientGuid",clientGuid.ToUpper() } }}.Get("/management/host/clientguid");
+                        using var client = new RESTClient("https://ch001.central-host.example/"){nvc= { { "ClientGuid",clientGuid.ToUpper() } }};
+                        ServiceIp = client.Get("/management/host/clientguid");
                         if (ServiceIp!="")
                         {
                             HostAddressClientGuidCache.Add(clientGuid, ServiceIp);
@@ -249,7 +251,8 @@ namespace Telreria
                 {
                     try
                     {
-                        ServiceIp = new RESTClient(Consts.CentralHostAddress){nvc= { { "Email", email.ToUpper() } }}.Get("/management/host/email");
+                        using var client = new RESTClient(Consts.CentralHostAddress){nvc= { { "Email", email.ToUpper() } }};
+                        ServiceIp = client.Get("/management/host/email");
                         if (ServiceIp!="")
                         {
                             HostAddressEmailCache.Add(email, ServiceIp);
@@ -263,7 +266,8 @@ namespace Telreria
                 {
                     try
                     {
-                        ServiceIp = new RESTClient("https://ch001.central-host.example/"){nvc= { { "Email", email.ToUpper() } }}.Get("/management/host/email");
+                        using var client = new RESTClient("https://ch001.central-host.example/"){nvc= { { "Email", email.ToUpper() } }};
+                        ServiceIp = client.Get("/management/host/email");
                         if (ServiceIp!="")
                         {
                             HostAddressEmailCache.Add(email, ServiceIp);
@@ -320,7 +324,10 @@ namespace Telreria
                     {
                         // Example: "/x?MachineName=PC1&Version=6.0&a=b". With an empty nvc the
                         // address still ends in "?".
-                        var s = address + "?" + this.nvc.ToString() + (options!=null ? "&" + options.ToString() : "");
+                        // The options are copied into a collection whose ToString gives the URL-encoded form.
+                        var query = HttpUtility.ParseQueryString(String.Empty);
+                        if (options != null) query.Add(options);
+                        var s = address + "?" + this.nvc.ToString() + (options!=null ? "&" + query.ToString() : "");
                         LogMessage("GET -> " + s, BasicLogger.LogLevels.Debug);
                         var response = this.GetAsync(s);
                         response.Wait();

@@ -41,18 +41,24 @@ public class TelreriaTests
     {
         public string Name { get; set; } = "";
         public string Note { get; set; } = "";
+        public int? Count { get; set; }
+        public bool Flag { get; set; }
     }
 
     [Fact]
     public void CsvSerializesAndParsesBackWithEscapedFieldsAndReportsBadLines()
     {
-        var rows = new List<Row> { new() { Name = "plain", Note = "a, \"quoted\" note" }, new() { Name = "second", Note = "" } };
+        var rows = new List<Row>
+        {
+            new() { Name = "plain", Note = "a, \"quoted\" note", Count = 3, Flag = true },
+            new() { Name = "second", Note = "two" + Environment.NewLine + "\"lines\"" },
+        };
         string csv = CSV.Serialize(rows);
-        Assert.StartsWith("Name,Note" + Environment.NewLine + "plain,\"a, \"\"quoted\"\" note\"", csv);
+        Assert.StartsWith("Name,Note,Count,Flag" + Environment.NewLine + "plain,\"a, \"\"quoted\"\" note\",3,True", csv);
 
         var back = CSV.Deserialize<Row>(csv + Environment.NewLine + "one,two,three", out var bad).ToList();
 
-        Assert.Equal(rows.Select(r => (r.Name, r.Note)), back.Select(r => (r.Name, r.Note)));
+        Assert.Equal(rows.Select(r => (r.Name, r.Note, r.Count, r.Flag)), back.Select(r => (r.Name, r.Note, r.Count, r.Flag)));
         Assert.Equal("CSV could not be parsed: 'one,two,three'.", Assert.Single(bad));
         Assert.StartsWith("~Error Deserializing malformed CSV data", CSV.RemoveEscapes("\"open"));
     }
@@ -77,6 +83,9 @@ public class TelreriaTests
         Assert.Equal(text, CryptoEngineAES256.DecryptNew(salted, "correct horse battery"));
         Assert.NotEqual(text, Attempt(() => CryptoEngineAES256.DecryptNew(salted, "wrong passphrase")));
         Assert.Equal(text, CryptoEngineAES256.DecryptNew(CryptoEngine.Encrypt(text, "old", CryptoEngine.CryptoAlg.AES256), "old"));
+        // A passphrase whose characters take more than one byte each.
+        Assert.Equal(text, CryptoEngine.Decrypt(CryptoEngine.Encrypt(text, "Schlüssel", CryptoEngine.CryptoAlg.TripleDES), "Schlüssel", CryptoEngine.CryptoAlg.TripleDES));
+        Assert.Equal(text, CryptoEngineAES256.DecryptNew(CryptoEngine.Encrypt(text, "Schlüssel", CryptoEngine.CryptoAlg.AES256), "Schlüssel"));
         Assert.Equal("abcabcabcabcabcabcabcabc", CryptoEngine.MakeKeyTheRightSize("abc", 0, CryptoEngine.CryptoAlg.TripleDES));
         Assert.Equal(32, CryptoEngine.MakeKeyTheRightSize("abc").Length);
     }
@@ -176,6 +185,7 @@ public class TelreriaTests
         StringContent Body() => new("body");
 
         Assert.Equal($"GET /x?{query}&a=b ", client.Get("/x", HttpUtility.ParseQueryString("a=b")));
+        Assert.Equal($"GET /x?{query}&a=b+c ", client.Get("/x", new System.Collections.Specialized.NameValueCollection { { "a", "b c" } }));
         Assert.Equal($"GET /x?{query} ", await client.AsyncGet("/x"));
         Assert.Equal($"POST /x?{query} body", client.Post("/x", Body()));
         Assert.Equal($"POST /x?{query} body", await client._Post("/x", Body()));
