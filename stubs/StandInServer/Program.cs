@@ -6,7 +6,6 @@
 //   dotnet run --project stubs/StandInServer -- --seed "$PWD/stubs/seed.json" --urls http://127.0.0.1:5080
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 
 var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
@@ -15,10 +14,14 @@ state.Clients = new(state.Clients, StringComparer.OrdinalIgnoreCase);
 foreach (var c in state.Clients.Values) c.Domains = new(c.Domains, StringComparer.OrdinalIgnoreCase);
 const string GraphPrefix = "/graph/v1.0";
 
-// ARM accepts a double slash in the path, as ResourceGroupSearch sends one.
 app.Use((ctx, next) =>
 {
-    ctx.Request.Path = Regex.Replace(ctx.Request.Path.Value ?? "", "/{2,}", "/");
+    // A path the seed lists under "failing" answers 503, as a service that is down.
+    if (state.Failing.Contains(ctx.Request.Path.Value ?? ""))
+    {
+        ctx.Response.StatusCode = 503;
+        return Task.CompletedTask;
+    }
     var auth = ctx.Request.Headers.Authorization.ToString();
     if ((ctx.Request.Path.StartsWithSegments("/graph") || ctx.Request.Path.StartsWithSegments("/arm"))
         && !(auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && state.Tokens.Contains(auth[7..])))
@@ -179,6 +182,9 @@ app.MapPost("/az", async (HttpRequest req) =>
                 {
                     id = s.Id, name = s.Name, state = s.State, tenantId = state.Tenant.Id, user = new { name = state.Tenant.User, type = "user" }
                 }), indented));
+            case "logout":
+                state.Tokens.Clear();
+                return Results.Text("");
             case "account set":
                 if (!state.Subscriptions.Any(s => s.Id == Option("--subscription"))) return Results.BadRequest();
                 state.CurrentSubscription = Option("--subscription");
@@ -210,6 +216,7 @@ class State
     public string Cloud { get; set; } = "";
     public string CurrentSubscription { get; set; } = "";
     public HashSet<string> Tokens { get; set; } = new();
+    public List<string> Failing { get; set; } = new();
 }
 class Tenant
 {

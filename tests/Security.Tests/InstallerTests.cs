@@ -154,7 +154,7 @@ public class InstallerTests
     }
 
     [Fact]
-    public void DeclinedConversionUnknownDomainAndTakeOver()
+    public void DeclinedConversionUnknownDomainTakeOverAndRefusedRegistration()
     {
         const string storedKey = "-----BEGIN RSA PUBLIC KEY-----\nstored\n-----END RSA PUBLIC KEY-----";
         using var standIn = new StandIn(StandIn.Seed(
@@ -177,6 +177,10 @@ public class InstallerTests
         var domain = standIn.Domain(OtherClientGuid, StandIn.TenantId);
         Assert.Equal("example.com", domain.GetProperty("name").GetString());
         Assert.NotEqual("", domain.GetProperty("publicKey").GetString());
+
+        using var down = new StandIn(StandIn.Seed(new Dictionary<string, object> { [ClientGuid] = Client() }, failing: ["/management/domain/new"]));
+        Assert.Contains("Error: The domain could not be registered.", down.Run(home, ClientGuid, "n", "n", "n", "y", ""));
+        Assert.Empty(down.State().GetProperty("tenant").GetProperty("applications").EnumerateArray());
     }
 
     [Fact]

@@ -105,10 +105,10 @@ public sealed class StandIn : IDisposable
     public static string NewHome() => Directory.CreateTempSubdirectory().FullName;
 
     /// <summary>
-    /// A seed: the tenant with its domains, the subscriptions, and the clients with their primary
-    /// public key and registered domains.
+    /// A seed: the tenant with its domains, the subscriptions, the clients with their primary
+    /// public key and registered domains, and the paths that answer 503.
     /// </summary>
-    public static object Seed(object clients, object? subscriptions = null, object? directoryRoles = null) => new
+    public static object Seed(object clients, object? subscriptions = null, object? directoryRoles = null, string[]? failing = null) => new
     {
         tenant = new
         {
@@ -120,6 +120,7 @@ public sealed class StandIn : IDisposable
         },
         subscriptions = subscriptions ?? Array.Empty<object>(),
         clients,
+        failing = failing ?? [],
     };
 
     /// <summary>Reads what RSA.EncryptS wrote, as the primary agent does with its private key.</summary>

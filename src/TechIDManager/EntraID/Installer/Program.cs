@@ -136,6 +136,7 @@ namespace TechIDManager.EntraID.Installer
                 // AzureCliCredential. The ARM one is used only for the resource group search and
                 // settings read.
                 AzureToken = await GetAccessTokenFromAzureCLI();
+                if (string.IsNullOrEmpty(AzureToken)) { return; }
                 AzureARMToken = await GetAccessTokenFromAzureCLI2();
 
                 if ("y" == AskYNQuestion("Do you want to check for existing installations to convert?", "y"))
@@ -425,8 +426,7 @@ namespace TechIDManager.EntraID.Installer
             centralhost.DomainPrivateKey = domainrsa.PrivateKey;
 
             var result = centralhost.domain.PostNew();
-            // The only failure handled is an existing DomainGuid. Other PostNew failures fall
-            // through and the install continues.
+            // An existing DomainGuid is taken over. Any other PostNew failure stops the install.
             if (!result.Success && result.Message.Contains("DomainGuid already in use"))
             {
                 Console.WriteLine("DomainGuid (" + TenantID + ") already in use. Attempting to take over...");
@@ -437,6 +437,11 @@ namespace TechIDManager.EntraID.Installer
                     return;
                 }
                 Console.WriteLine("Take over worked.");
+            }
+            else if (!result.Success)
+            {
+                Console.WriteLine("Error: The domain could not be registered. " + result.Message);
+                return;
             }
 
             var results = await AzureAppRegistration.CreateAzureApplicationAsync(graphClient, "TechIDManager.EntraID.Secondary");
@@ -546,11 +551,11 @@ namespace TechIDManager.EntraID.Installer
                 await RunAzCmd("login --allow-no-subscriptions"); // Ensure the user is logged in
                 string result = await RunAzCmd("account get-access-token --resource " + AzureURLBase);
 
-                // Reads the token from the CLI's JSON text by plain string search. If
-                // "accessToken" is missing, IndexOf returns -1 and tokenStart becomes 15, so
-                // Substring reads the wrong text or throws. A throw is caught and returns an empty
-                // token.
+                // Reads the token from the CLI's JSON text by plain string search. A reply without
+                // "accessToken" throws, and a throw is caught and returns an empty token, on which
+                // Main stops.
                 int tokenStart = result.IndexOf("\"accessToken\": \"") + 16;
+                if (tokenStart < 16) { throw new Exception("The Azure CLI gave no access token."); }
                 int tokenEnd = result.IndexOf("\"", tokenStart);
 
                 string accessToken = result.Substring(tokenStart, tokenEnd - tokenStart);
@@ -591,8 +596,8 @@ namespace TechIDManager.EntraID.Installer
 
 
         /// <summary>
-        /// Switches the active subscription to each account in turn. Entries whose id is not a Guid
-        /// are skipped.
+        /// Switches the active subscription to each account in turn and logs that account out.
+        /// Entries whose id is not a Guid are skipped.
         /// </summary>
         private static async Task<bool> LogoutOfAzureCLI()
         {
@@ -605,6 +610,7 @@ namespace TechIDManager.EntraID.Installer
                     Console.WriteLine("Logging out of " + y.name + " as " + y.user.name);
                     if (!Guid.TryParse(y.id, out Guid subscriptionGuid)) { continue; }
                     await RunAzCmd("account set --subscription " + subscriptionGuid.ToString());
+                    await RunAzCmd("logout");
                 }
 
             }

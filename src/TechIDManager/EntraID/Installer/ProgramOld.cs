@@ -55,6 +55,7 @@ namespace TechIDManager.EntraID.Installer
                 throw new Exception("ClientGuid required");
             }
             ClientGuid = InputString;
+            Directory.CreateDirectory(RSPath);
             File.WriteAllText(ClientGuid_file, ClientGuid);
             return ClientGuid;
         }
@@ -94,6 +95,8 @@ namespace TechIDManager.EntraID.Installer
                 Console.WriteLine("Using Commercial Azure");
             }
             AzureToken = await GetAccessTokenFromAzureCLI();
+            if (string.IsNullOrEmpty(AzureToken))
+                return;
             AzureARMToken = await GetAccessTokenFromAzureCLI2();
 
             ResourceGroupSearch results;
@@ -188,6 +191,11 @@ namespace TechIDManager.EntraID.Installer
             if (!DomainResults.Success && DomainResults.Message.Contains("DomainGuid already in use"))
             {
                 Console.WriteLine("DomainGuid (" + TenantID2 + ") already in use. Delete the existing agent from the Management Console or Contact support@vendor.example");
+                return;
+            }
+            if (!DomainResults.Success)
+            {
+                Console.WriteLine("Error: The domain could not be registered. " + DomainResults.Message);
                 return;
             }
 
@@ -401,6 +409,8 @@ namespace TechIDManager.EntraID.Installer
                 await RunAzCmd("login");
                 var tokenJson = await RunAzCmd("account get-access-token --resource " + AzureURLBase);
                 int start = tokenJson.IndexOf("\"accessToken\": \"") + 16;
+                if (start < 16)
+                    throw new Exception("The Azure CLI gave no access token.");
                 int end = tokenJson.IndexOf('"', start);
                 return tokenJson.Substring(start, end - start);
             }
@@ -428,7 +438,7 @@ namespace TechIDManager.EntraID.Installer
             // Directory to CMD
             var existingProcessWorkingDirectory = Path.GetDirectoryName(azPath);
 
-            Process process = new Process
+            using Process process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {

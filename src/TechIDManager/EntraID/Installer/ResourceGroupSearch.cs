@@ -83,8 +83,7 @@ namespace TechIDManager.EntraID.Installer
 
         private async Task SearchResourceGroupsAsync(string subscriptionId, string searchfor)
         {
-            // BaseURL already ends in "/", so this URL contains a double slash.
-            string url = $"{BaseURL}/subscriptions/{subscriptionId}/resourcegroups?api-version=2021-04-01";
+            string url = $"{BaseURL}subscriptions/{subscriptionId}/resourcegroups?api-version=2021-04-01";
             var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AzureToken);
 
