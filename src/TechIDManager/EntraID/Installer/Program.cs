@@ -85,7 +85,7 @@ namespace TechIDManager.EntraID.Installer
                 if (string.IsNullOrEmpty(new_ClientGuid)) { Console.WriteLine("ClientGuid required"); return; }
                 // Only a value that parses as a Guid is saved, so the file never holds an
                 // unparseable value from this path.
-                if (!Guid.TryParse(new_ClientGuid, out Guid tempguid)) { Console.WriteLine("Invalid ClientGuid"); return; }
+                if (!Guid.TryParse(new_ClientGuid, out _)) { Console.WriteLine("Invalid ClientGuid"); return; }
                 ClientGuid = new_ClientGuid;
                 System.IO.Directory.CreateDirectory(RSPath);
                 File.WriteAllText(clientguidfile, ClientGuid);
@@ -137,7 +137,7 @@ namespace TechIDManager.EntraID.Installer
                 // settings read.
                 AzureToken = await GetAccessTokenFromAzureCLI();
                 if (string.IsNullOrEmpty(AzureToken)) { return; }
-                AzureARMToken = await GetAccessTokenFromAzureCLI2();
+                AzureARMToken = await GetARMAccessTokenFromAzureCLI();
 
                 if ("y" == AskYNQuestion("Do you want to check for existing installations to convert?", "y"))
                 {
@@ -267,9 +267,9 @@ namespace TechIDManager.EntraID.Installer
                             // for local use, while the second pass posts the raw base64 value,
                             // matching the format InstallSecondary posts.
                             byte[] bytes = Convert.FromBase64String(value);
-                            string key2 = Encoding.UTF8.GetString(bytes);
-                            domainrsa.PrivateKey = key2;
-                            centralhost.DomainPrivateKey = key2;
+                            string decodedKey = Encoding.UTF8.GetString(bytes);
+                            domainrsa.PrivateKey = decodedKey;
+                            centralhost.DomainPrivateKey = decodedKey;
                             foundsecret = true;
                         }
                         if (string.Compare(key, "TechIDManager.DomainGuid", true) == 0)
@@ -285,14 +285,14 @@ namespace TechIDManager.EntraID.Installer
                 if (!foundsecret)
                 {
                     Console.WriteLine("No DomainPrivateKey found. Generating one.");
-                    RSA WepRSA = new();
-                    WepRSA.CreateKey(2048);
-                    domainrsa.PrivateKey = WepRSA.PrivateKey;
-                    centralhost.DomainPrivateKey = WepRSA.PrivateKey;
+                    RSA generatedrsa = new();
+                    generatedrsa.CreateKey(2048);
+                    domainrsa.PrivateKey = generatedrsa.PrivateKey;
+                    centralhost.DomainPrivateKey = generatedrsa.PrivateKey;
                     Console.WriteLine("Posting : TechIDManager.DomainPrivateKey = <hidden>");
                     // A generated key is posted in the same base64 form as an existing one would
                     // be.
-                    PostOption(centralhost, "enc.DomainPrivateKey", paprsa.EncryptS(Convert.ToBase64String(Encoding.UTF8.GetBytes(WepRSA.PrivateKey))));
+                    PostOption(centralhost, "enc.DomainPrivateKey", paprsa.EncryptS(Convert.ToBase64String(Encoding.UTF8.GetBytes(generatedrsa.PrivateKey))));
                     Console.WriteLine("DomainPrivateKey generated.");
                 }
 
@@ -569,7 +569,7 @@ namespace TechIDManager.EntraID.Installer
             }
         }
 
-        private static async Task<string> GetAccessTokenFromAzureCLI2()
+        private static async Task<string> GetARMAccessTokenFromAzureCLI()
         {
             var credential = new AzureCliCredential();
             var tokenRequestContext = new Azure.Core.TokenRequestContext(new[] { AzureARMURLBase + ".default" });
@@ -656,8 +656,8 @@ namespace TechIDManager.EntraID.Installer
                 var locator = Environment.OSVersion.Platform == PlatformID.Win32NT ? "where" : "which";
 
                 string? output = null;
-                // This local shadows the static field. Only the local is returned, so a repeat
-                // call after caching returns null.
+                // This local shadows the static field inside this block only. The final return
+                // reads the cached static field.
                 string? az = null;
 
                 try
@@ -671,7 +671,7 @@ namespace TechIDManager.EntraID.Installer
                         CreateNoWindow = true
                     };
 
-                    using (var process = System.Diagnostics.Process.Start(psi))
+                    using (var process = Process.Start(psi))
                     {
                         output = process?.StandardOutput.ReadToEnd();
                     }

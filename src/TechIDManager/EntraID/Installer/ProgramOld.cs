@@ -97,7 +97,7 @@ namespace TechIDManager.EntraID.Installer
             AzureToken = await GetAccessTokenFromAzureCLI();
             if (string.IsNullOrEmpty(AzureToken))
                 return;
-            AzureARMToken = await GetAccessTokenFromAzureCLI2();
+            AzureARMToken = await GetARMAccessTokenFromAzureCLI();
 
             ResourceGroupSearch results;
             results = new ResourceGroupSearch(AzureARMToken, AzureARMURLBase);
@@ -421,7 +421,7 @@ namespace TechIDManager.EntraID.Installer
             }
         }
 
-        private static async Task<string> GetAccessTokenFromAzureCLI2()
+        private static async Task<string> GetARMAccessTokenFromAzureCLI()
         {
             AzureCliCredential credential = new AzureCliCredential();
             TokenRequestContext requestContext = new TokenRequestContext([AzureARMURLBase + ".default"]);

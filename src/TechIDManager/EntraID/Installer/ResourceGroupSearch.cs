@@ -106,13 +106,12 @@ namespace TechIDManager.EntraID.Installer
                 foreach (var rg in groupsStartingWithSearchfor)
                 {
                     var rgName = rg.GetProperty("name").GetString() ?? "";
-                    var functionAppName = rgName;
                     // The function app name is derived from the group name, e.g. "techidmgrabcrg"
                     // becomes "techidmgrabcfa". Groups not ending in "rg" are matched but never
                     // recorded.
                     if (rgName.EndsWith("rg"))
                     {
-                        functionAppName = rgName.Substring(0, rgName.Length - 2) + "fa";
+                        var functionAppName = rgName.Substring(0, rgName.Length - 2) + "fa";
                         Console.WriteLine("  - " + rgName);
 
                         ResourceGroups.Add(new Data { SubscriptionId = subscriptionId, ResourceGroupName = rgName, FunctionAppName = functionAppName });
