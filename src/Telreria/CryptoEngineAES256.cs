@@ -173,17 +173,15 @@ public class CryptoEngineAES256
     public static string EncryptNew(string input, string passphrase, bool deb = false)
     {
         var salt = MakeSalt();
-        var fixedHead = Header;
-        var fixedSalt = salt;
         var encrypted = EncryptBytes(Encoding.UTF8.GetBytes(input),
             PassphraseToKey(passphrase, salt));
         var offset = 0;
-        var all = new byte[fixedHead.Length + fixedSalt.Length + encrypted.Length];
-        ((ReadOnlySpan<byte>)fixedHead).CopyTo(all.AsSpan(offset, fixedHead.Length));
-        offset += fixedHead.Length;
-        ((ReadOnlySpan<byte>)fixedSalt).CopyTo(all.AsSpan(offset, fixedSalt.Length));
-        offset += fixedSalt.Length;
-        ((ReadOnlySpan<byte>)encrypted).CopyTo(all.AsSpan(offset, encrypted.Length));
+        var all = new byte[Header.Length + salt.Length + encrypted.Length];
+        Header.CopyTo(all.AsSpan(offset, Header.Length));
+        offset += Header.Length;
+        salt.CopyTo(all.AsSpan(offset, salt.Length));
+        offset += salt.Length;
+        encrypted.CopyTo(all.AsSpan(offset, encrypted.Length));
         offset += encrypted.Length;
         return Convert.ToBase64String(all, Base64FormattingOptions.None);
     }

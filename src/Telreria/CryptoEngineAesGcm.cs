@@ -78,30 +78,27 @@ public class CryptoEngineAesGcm
 
         aesgcm.Encrypt(nonce, plaintext, ciphertext, tag);
 
-        var a = nonce;
-        var b = tag;
-        var c = ciphertext;
         var offset = 0;
-        var all = new byte[a.Length + b.Length + c.Length];
-        ((ReadOnlySpan<byte>)a).CopyTo(all.AsSpan(offset, a.Length));
-        offset += a.Length;
-        ((ReadOnlySpan<byte>)b).CopyTo(all.AsSpan(offset, b.Length));
-        offset += b.Length;
-        ((ReadOnlySpan<byte>)c).CopyTo(all.AsSpan(offset, c.Length));
-        offset += c.Length;
+        var all = new byte[nonce.Length + tag.Length + ciphertext.Length];
+        nonce.CopyTo(all.AsSpan(offset, nonce.Length));
+        offset += nonce.Length;
+        tag.CopyTo(all.AsSpan(offset, tag.Length));
+        offset += tag.Length;
+        ciphertext.CopyTo(all.AsSpan(offset, ciphertext.Length));
+        offset += ciphertext.Length;
         return all;
     }
 
     public static byte[] DecryptBytes(byte[] input, byte[] key)
     {
         using var aesgcm = new AesGcm(key, TagSize);
-        var al = input[..NonceSize];
-        var bl = input[NonceSize..(NonceSize + TagSize)];
-        var cl = input[(NonceSize + TagSize)..];
+        var nonce = input[..NonceSize];
+        var tag = input[NonceSize..(NonceSize + TagSize)];
+        var ciphertext = input[(NonceSize + TagSize)..];
 
-        var plaintext = new byte[cl.Length];
+        var plaintext = new byte[ciphertext.Length];
 
-        aesgcm.Decrypt(al, cl, bl, plaintext);
+        aesgcm.Decrypt(nonce, ciphertext, tag, plaintext);
 
         return plaintext;
     }
@@ -109,17 +106,15 @@ public class CryptoEngineAesGcm
     public static string Encrypt(string input, string passphrase)
     {
         var salt = MakeSalt();
-        var fixedHead = Header;
-        var fixedSalt = salt;
         var encrypted = EncryptBytes(Encoding.UTF8.GetBytes(input),
             PassphraseToKey(passphrase, salt));
         var offset = 0;
-        var all = new byte[fixedHead.Length + fixedSalt.Length + encrypted.Length];
-        ((ReadOnlySpan<byte>)fixedHead).CopyTo(all.AsSpan(offset, fixedHead.Length));
-        offset += fixedHead.Length;
-        ((ReadOnlySpan<byte>)fixedSalt).CopyTo(all.AsSpan(offset, fixedSalt.Length));
-        offset += fixedSalt.Length;
-        ((ReadOnlySpan<byte>)encrypted).CopyTo(all.AsSpan(offset, encrypted.Length));
+        var all = new byte[Header.Length + salt.Length + encrypted.Length];
+        Header.CopyTo(all.AsSpan(offset, Header.Length));
+        offset += Header.Length;
+        salt.CopyTo(all.AsSpan(offset, salt.Length));
+        offset += salt.Length;
+        encrypted.CopyTo(all.AsSpan(offset, encrypted.Length));
         offset += encrypted.Length;
         return Convert.ToBase64String(all, Base64FormattingOptions.None);
     }

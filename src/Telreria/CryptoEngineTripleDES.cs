@@ -60,9 +60,9 @@ namespace Telreria
                 tripleDES.Mode = CipherMode.ECB;
                 tripleDES.Padding = PaddingMode.PKCS7;
 
-                byte[] resutArray = tripleDES.CreateDecryptor().TransformFinalBlock(inputBuffer, 0, inputBuffer.Length);
+                byte[] resultArray = tripleDES.CreateDecryptor().TransformFinalBlock(inputBuffer, 0, inputBuffer.Length);
                 tripleDES.Clear();
-                return Encoding.UTF8.GetString(resutArray);
+                return Encoding.UTF8.GetString(resultArray);
             }
         }
         #endregion
