@@ -139,12 +139,12 @@ public class CSV
 
     private static List<string> CSVLineToValues(string line, List<string> headers)
     {
-        var unexpectedCount = headers.Count;
+        var expectedCount = headers.Count;
         var rawValues = line.Split(",").ToList();
-        if (rawValues.Count != unexpectedCount)
+        if (rawValues.Count != expectedCount)
         {
             rawValues = Debork(rawValues);
-            if (rawValues.Count != unexpectedCount)
+            if (rawValues.Count != expectedCount)
             {
                 return new List<string>();
             }
@@ -162,8 +162,8 @@ public class CSV
         lines.AddRange(enm.Any()
             ? new List<string> { string.Join(sep, enm.First().EnumerateObject().Select(item => Escape(item.Name))) }
             : new List<string> { string.Empty });
-        lines.AddRange(enm.Select(root =>
-            string.Join(sep, root.EnumerateObject().Select(item => Escape(item.Value.ToString())))));
+        lines.AddRange(enm.Select(row =>
+            string.Join(sep, row.EnumerateObject().Select(item => Escape(item.Value.ToString())))));
         return string.Join(nl, lines.ToArray());
     }
 

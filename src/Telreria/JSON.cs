@@ -53,8 +53,8 @@ public class JSON
     {
         try
         {
-            var unang = Deserialize<T>(input);
-            return unang != null ? unang : defaultValue;
+            var result = Deserialize<T>(input);
+            return result != null ? result : defaultValue;
         }
         catch (Exception)
         {

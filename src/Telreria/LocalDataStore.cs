@@ -47,7 +47,7 @@ namespace Telreria
         {
             // Returns -1 when the key or the value name is absent. The stored value must be a
             // DWord for the cast to succeed.
-            return (int)(Microsoft.Win32.Registry.GetValue(RegistryLocation, name, (int)-1) ?? -1);
+            return (int)(Microsoft.Win32.Registry.GetValue(RegistryLocation, name, -1) ?? -1);
         }
 
         public static void SetIntValue(string name, int value)
@@ -246,10 +246,10 @@ namespace Telreria
                 }
                 foreach (var name in sourceKey.GetSubKeyNames())
                 {
-                    var T = name.Trim();
-                    if (T != name)
+                    var trimmedName = name.Trim();
+                    if (trimmedName != name)
                     {
-                        LocalDataStore.CopyRegistryKey(registryPath+@"\"+name, registryPath + @"\" + T);
+                        LocalDataStore.CopyRegistryKey(registryPath+@"\"+name, registryPath + @"\" + trimmedName);
                         sourceKey.DeleteSubKeyTree(name);
                     }
                 }

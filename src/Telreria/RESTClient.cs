@@ -185,14 +185,14 @@ namespace Telreria
         /// </summary>
         public string GetHostAddressFromClientGuid(string clientGuid)
         {
-            string ServiceIp = "";
+            string hostAddress = "";
             lock (HostAddressClientGuidCacheLock)
             {
                 if (HostAddressClientGuidCache.ContainsKey(clientGuid))
                 {
-                    ServiceIp = HostAddressClientGuidCache[clientGuid];
+                    hostAddress = HostAddressClientGuidCache[clientGuid];
                 }
-                if (String.IsNullOrEmpty(ServiceIp))
+                if (String.IsNullOrEmpty(hostAddress))
                 {
                     try
                     {
@@ -200,27 +200,27 @@ namespace Telreria
                         // string. Different casings of the same GUID therefore get separate cache
                         // entries.
                         using var client = new RESTClient(Consts.CentralHostAddress){nvc= { { "ClientGuid",clientGuid.ToUpper() } }};
-                        ServiceIp = client.Get("/management/host/clientguid");
-                        if (ServiceIp!="")
+                        hostAddress = client.Get("/management/host/clientguid");
+                        if (hostAddress!="")
                         {
                             // Add cannot collide: this point is reached only when the cache has no
                             // non-empty entry, and only non-empty replies are stored.
-                            HostAddressClientGuidCache.Add(clientGuid, ServiceIp);
+                            HostAddressClientGuidCache.Add(clientGuid, hostAddress);
                         }
                     }
                     catch (Exception)
                     {
                     }
                 }
-                if (String.IsNullOrEmpty(ServiceIp))
+                if (String.IsNullOrEmpty(hostAddress))
                 {
                     try
                     {
                         using var client = new RESTClient("https://ch001.central-host.example/"){nvc= { { "ClientGuid",clientGuid.ToUpper() } }};
-                        ServiceIp = client.Get("/management/host/clientguid");
-                        if (ServiceIp!="")
+                        hostAddress = client.Get("/management/host/clientguid");
+                        if (hostAddress!="")
                         {
-                            HostAddressClientGuidCache.Add(clientGuid, ServiceIp);
+                            HostAddressClientGuidCache.Add(clientGuid, hostAddress);
                         }
                     }
                     catch (Exception)
@@ -228,49 +228,49 @@ namespace Telreria
                     }
                 }
 
-                if (String.IsNullOrEmpty(ServiceIp))
+                if (String.IsNullOrEmpty(hostAddress))
                 {
-                    ServiceIp = Consts.CentralHostAddress;
+                    hostAddress = Consts.CentralHostAddress;
                 }
             }
-            return ServiceIp;
+            return hostAddress;
         }
         /// <summary>
         /// Same order and caching rules as the client-GUID lookup, keyed by email.
         /// </summary>
         public string GetHostAddressFromEmail(string email)
         {
-            string ServiceIp = "";
+            string hostAddress = "";
             lock (HostAddressEmailCacheLock)
             {
                 if (HostAddressEmailCache.ContainsKey(email))
                 {
-                    ServiceIp = HostAddressEmailCache[email];
+                    hostAddress = HostAddressEmailCache[email];
                 }
-                if (String.IsNullOrEmpty(ServiceIp))
+                if (String.IsNullOrEmpty(hostAddress))
                 {
                     try
                     {
                         using var client = new RESTClient(Consts.CentralHostAddress){nvc= { { "Email", email.ToUpper() } }};
-                        ServiceIp = client.Get("/management/host/email");
-                        if (ServiceIp!="")
+                        hostAddress = client.Get("/management/host/email");
+                        if (hostAddress!="")
                         {
-                            HostAddressEmailCache.Add(email, ServiceIp);
+                            HostAddressEmailCache.Add(email, hostAddress);
                         }
                     }
                     catch (Exception)
                     {
                     }
                 }
-                if (String.IsNullOrEmpty(ServiceIp))
+                if (String.IsNullOrEmpty(hostAddress))
                 {
                     try
                     {
                         using var client = new RESTClient("https://ch001.central-host.example/"){nvc= { { "Email", email.ToUpper() } }};
-                        ServiceIp = client.Get("/management/host/email");
-                        if (ServiceIp!="")
+                        hostAddress = client.Get("/management/host/email");
+                        if (hostAddress!="")
                         {
-                            HostAddressEmailCache.Add(email, ServiceIp);
+                            HostAddressEmailCache.Add(email, hostAddress);
                         }
                     }
                     catch (Exception)
@@ -278,12 +278,12 @@ namespace Telreria
                     }
                 }
 
-                if (String.IsNullOrEmpty(ServiceIp))
+                if (String.IsNullOrEmpty(hostAddress))
                 {
-                    ServiceIp = Consts.CentralHostAddress;
+                    hostAddress = Consts.CentralHostAddress;
                 }
             }
-            return ServiceIp;
+            return hostAddress;
         }
         /// <summary>
         /// A client GUID takes precedence over an email. With neither, the central address is used.
@@ -698,11 +698,9 @@ namespace Telreria
             {
                 if (additionalHeaders != null && additionalHeaders.Count > 0)
                 {
-                    foreach (var header in additionalHeaders.Select(dic=> new ValueTuple<string,string>(dic.Key,dic.Value)))
+                    foreach (var header in additionalHeaders)
                     {
-                        var key = header.Item1;
-                        var value = header.Item2;
-                        request.Headers.Add(key, value);
+                        request.Headers.Add(header.Key, header.Value);
                     }
                 }
                 if (content!=null)
